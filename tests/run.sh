@@ -55,11 +55,12 @@ check "del removes ClickShieldCfg.ini and the ClickShield folder" \
   '[ ! -e "$home/.config\\ClickShield\\ClickShieldCfg.ini" ] && [ ! -e "$home/.config\\ClickShield" ]'
 
 # b. no del: nothing touched
+snapshot() { (cd "$home" && find . -type f -exec md5sum {} + | sort); }
 machine
-before=$(cd "$home" && find . -type f -exec md5sum {} + | sort)
+before=$(snapshot)
 out=$(installtool); code=$?
 check "without del nothing is printed or touched, exit 0" \
-  '[ $code = 0 ] && [ -z "$out" ] && [ "$(cd "$home" && find . -type f -exec md5sum {} + | sort)" = "$before" ]'
+  '[ $code = 0 ] && [ -z "$out" ] && [ "$(snapshot)" = "$before" ]'
 
 # c. del on a clean machine
 home=$(mktemp -d -p "$tmp") reg=$home/registry
