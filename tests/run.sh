@@ -34,7 +34,7 @@ machine() {
 }
 installtool() { HOME=$home MONO_REGISTRY_PATH=$reg env -u XDG_CONFIG_HOME mono "$exe" "$@"; }
 
-# a. del on a machine with ClickShield
+# del on a machine with ClickShield
 machine
 cp "$(command -v sleep)" "$home/ClickShieldsupervisor"
 "$home/ClickShieldsupervisor" 300 & supervisor=$!
@@ -54,7 +54,7 @@ check "del removes NoRun, keeps the rest" \
 check "del removes ClickShieldCfg.ini and the ClickShield folder" \
   '[ ! -e "$home/.config\\ClickShield\\ClickShieldCfg.ini" ] && [ ! -e "$home/.config\\ClickShield" ]'
 
-# b. no del: nothing touched
+# no del: nothing touched
 snapshot() { (cd "$home" && find . -type f -exec md5sum {} + | sort); }
 machine
 before=$(snapshot)
@@ -62,7 +62,7 @@ out=$(installtool); code=$?
 check "without del nothing is printed or touched, exit 0" \
   '[ $code = 0 ] && [ -z "$out" ] && [ "$(snapshot)" = "$before" ]'
 
-# c. del on a clean machine
+# del on a clean machine
 home=$(mktemp -d -p "$tmp") reg=$home/registry
 out=$(installtool del); code=$?
 check "del on a clean machine reports the missing folder, exit 0" \
